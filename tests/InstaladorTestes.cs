@@ -82,4 +82,27 @@ public class InstaladorTestes : System.IDisposable
         Xunit.Assert.Equal(System.IO.File.ReadAllBytes(Exe), System.IO.File.ReadAllBytes(System.IO.Path.Combine(Pasta, "Anshur.exe")));
         Xunit.Assert.Equal(System.IO.File.ReadAllBytes(System.IO.Path.Combine(Base, "../../../../src/icone.ico")), System.IO.File.ReadAllBytes(System.IO.Path.Combine(Pasta, "Anshur.ico")));
     }
+
+    [Xunit.Fact]
+    public void DesinstalarRespeitaONaoEDepoisRemoveTudo()
+    {
+        System.IO.Directory.CreateDirectory(Pasta);
+        System.IO.File.Copy(Exe, System.IO.Path.Combine(Pasta, "Anshur.exe"));
+        string ico = System.IO.Path.Combine(Pasta, "Anshur.ico");
+        System.IO.File.WriteAllText(ico, "");
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Mesa));
+        System.IO.File.WriteAllText(Mesa, "");
+        using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(CHAVE)) k.SetValue("DisplayName", "Anshur");
+
+        Xunit.Assert.Equal(0, Anshur("n", "/desinstalar"));
+        Xunit.Assert.True(System.IO.File.Exists(Mesa) && System.IO.File.Exists(ico));
+        using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(CHAVE)) Xunit.Assert.NotNull(k);
+
+        // The folder is removed by stubs/cmd.exe, found on PATH, two seconds after the program ends.
+        Xunit.Assert.Equal(0, Anshur(null, "/abrir /desinstalar /silencioso"));
+        Xunit.Assert.False(System.IO.File.Exists(Mesa) || System.IO.File.Exists(ico));
+        using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(CHAVE)) Xunit.Assert.Null(k);
+        for (int i = 0; i < 100 && System.IO.Directory.Exists(Pasta); i++) System.Threading.Thread.Sleep(100);
+        Xunit.Assert.False(System.IO.Directory.Exists(Pasta));
+    }
 }
