@@ -155,8 +155,8 @@ internal static class Instalador
         System.Diagnostics.ProcessStartInfo p = new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c timeout /t 2 >nul & rmdir /s /q \"%PASTA_ANSHUR%\"");
         p.CreateNoWindow = true; p.UseShellExecute = false;
         p.EnvironmentVariables["PASTA_ANSHUR"] = Pasta;
-        System.Diagnostics.Process.Start(p);
         Aviso("O Anshur foi removido.", System.Windows.Forms.MessageBoxIcon.Information);
+        System.Diagnostics.Process.Start(p);
         return 0;
     }
 

@@ -98,10 +98,21 @@ public class InstaladorTestes : System.IDisposable
         Xunit.Assert.True(System.IO.File.Exists(Mesa) && System.IO.File.Exists(ico));
         using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(CHAVE)) Xunit.Assert.NotNull(k);
 
-        // The folder is removed by stubs/cmd.exe, found on PATH, two seconds after the program ends.
-        Xunit.Assert.Equal(0, Anshur(null, "/abrir /desinstalar /silencioso"));
+        // The folder is removed by stubs/cmd.exe, found on PATH, two seconds after the program ends,
+        // however long the final notice stays open.
+        System.Diagnostics.Process p = Iniciar("mono", "\"" + Exe + "\" /desinstalar");
+        Esperar(Iniciar("xdotool", "search --sync --name Anshur windowfocus key Return"));
+        System.Threading.Thread.Sleep(4000);
+        Xunit.Assert.True(System.IO.Directory.Exists(Pasta));
+        Esperar(Iniciar("xdotool", "search --sync --name Anshur windowfocus key Return"));
+        Xunit.Assert.Equal(0, Esperar(p));
         Xunit.Assert.False(System.IO.File.Exists(Mesa) || System.IO.File.Exists(ico));
         using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(CHAVE)) Xunit.Assert.Null(k);
+        for (int i = 0; i < 100 && System.IO.Directory.Exists(Pasta); i++) System.Threading.Thread.Sleep(100);
+        Xunit.Assert.False(System.IO.Directory.Exists(Pasta));
+
+        System.IO.Directory.CreateDirectory(Pasta);
+        Xunit.Assert.Equal(0, Anshur(null, "/abrir /desinstalar /silencioso"));
         for (int i = 0; i < 100 && System.IO.Directory.Exists(Pasta); i++) System.Threading.Thread.Sleep(100);
         Xunit.Assert.False(System.IO.Directory.Exists(Pasta));
     }
