@@ -65,12 +65,12 @@ internal static class Instalador
         }
         // Used only when no App Paths entry points to an existing file. Returns null if none
         // exist, and callers then open the site in the default browser.
-        string[] casos = {
+        string[] caminhos = {
             System.Environment.ExpandEnvironmentVariables(@"%ProgramFiles(x86)%\Microsoft\Edge\Application\msedge.exe"),
             System.Environment.ExpandEnvironmentVariables(@"%ProgramFiles%\Microsoft\Edge\Application\msedge.exe"),
             System.Environment.ExpandEnvironmentVariables(@"%ProgramFiles%\Google\Chrome\Application\chrome.exe"),
             System.Environment.ExpandEnvironmentVariables(@"%LocalAppData%\Google\Chrome\Application\chrome.exe") };
-        foreach (string c in casos) if (System.IO.File.Exists(c)) return c;
+        foreach (string c in caminhos) if (System.IO.File.Exists(c)) return c;
         return null;
     }
 
